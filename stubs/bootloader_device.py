@@ -14,7 +14,6 @@ import tty
 parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
 parser.add_argument("flash_size", type=int)
 parser.add_argument("image_file")
-parser.add_argument("--instance-id", default="USB\\VID_1234&PID_5678\\STANDIN")
 parser.add_argument("--echo", default="FWBOOTLOAD", help="reply to fwbootload; empty for none")
 parser.add_argument("--erase-reply", default="S")
 args = parser.parse_args()
@@ -24,7 +23,7 @@ tty.setraw(slave)  # no echo or line editing on the port; the slave stays open s
 port = os.ttyname(slave)
 if os.environ.get("USB_DEVICES"):
     with open(os.environ["USB_DEVICES"], "a") as devices:
-        devices.write(f"{args.instance_id} {port}\n")
+        devices.write(f"USB\\VID_1234&PID_5678\\STANDIN {port}\n")  # the example's prefix
 print(port, flush=True)
 
 state, recent, image = "application", b"", bytearray()
