@@ -565,8 +565,8 @@ namespace Pololu.FirmwareUpgrade
         private void fileTextbox_TextChanged(object sender, EventArgs e)
         {
             // Clearing the status hides stale errors once the file changes. This is also wired to
-            // Click.
-            programButton.Enabled = (comCBox.SelectedIndex >= 0);
+            // Click. Program needs both a port and a file name.
+            programButton.Enabled = (comCBox.SelectedIndex >= 0 && fileTextbox.Text.Length > 0);
             setStatusText("", SystemColors.ControlText);
         }
 

@@ -76,12 +76,18 @@ namespace Pololu.FirmwareUpgrade.Tests
             File.WriteAllText(UsbDevices, Prefix + @"\1 /dev/ttyNONE");
             chosenFile = WriteFirmware(10);
             string failedStatus = null;
+            bool programEnabledWithoutFile = true;
             Run(() =>
             {
+                DropDown();
+                fileBox.Text = chosenFile;
+                fileBox.Text = "";
+                programEnabledWithoutFile = programButton.Enabled;
                 StartProgramming(Path.Combine(folder, "missing.pgm"));
                 failedStatus = statusLabel.Text;
                 browseButton.PerformClick();
             });
+            Assert.False(programEnabledWithoutFile); // a port is selected, but the file box is empty
             Assert.Equal("Could not open the selected file.", failedStatus);
             Assert.Equal(chosenFile, fileBox.Text);
             Assert.Equal("", statusLabel.Text);
