@@ -579,11 +579,11 @@ namespace Pololu.FirmwareUpgrade
 			try
 			{
                 // Try to find COM ports based on the device instance ID prefixes.
-                foreach (string deviceInstanceId in bootloaderDeviceInstanceIdPrefixes)
+                foreach (string deviceInstanceIdPrefix in bootloaderDeviceInstanceIdPrefixes)
                 {
                     // Only ports matching the bootloader instance ID prefixes are listed on this
                     // path.
-                    IList<string> portNames = Pololu.UsbWrapper.Usb.getPortNames(deviceInstanceId);
+                    IList<string> portNames = Pololu.UsbWrapper.Usb.getPortNames(deviceInstanceIdPrefix);
                     foreach (string portName in portNames)
                     {
                         comCBox.Items.Add(portName);
