@@ -364,7 +364,7 @@ namespace Pololu.FirmwareUpgrade
 
                 // Any reply other than 'S' aborts before a single image byte is sent.
                 if (erase_response != 'S')
-                    throw new Exception("There was error erasing the old firmware.  Expected response " + (byte)'S' + " from device but received response " + (byte)erase_response + ".");
+                    throw new Exception("There was error erasing the old firmware.  Expected response " + (byte)'S' + " from device but received response " + erase_response + ".");
 
                 setStatusText("Uploading new firmware to " + productName + "...", SystemColors.ControlText);
 
@@ -393,10 +393,10 @@ namespace Pololu.FirmwareUpgrade
                 // The device sends '|' after the whole image. Only the already buffered bytes are
                 // checked first. Only if '|' is not the last of them does ReadByte block, for up
                 // to the 5000 ms ReadTimeout.
-                if (bytesRead == 0 || buffer[bytesRead - 1] != (byte)'|')
+                if (bytesRead == 0 || buffer[bytesRead - 1] != '|')
                 {
                     // that's bad, that should've been the upload complete notification
-                    if ((byte)serialPort.ReadByte() != '|')
+                    if (serialPort.ReadByte() != '|')
                         throw new Exception("Expected to receive the '|' character, but did not.");
                 }
 
@@ -497,7 +497,7 @@ namespace Pololu.FirmwareUpgrade
                 {
                     // The reply must be the uppercase echo, byte for byte, e.g. 'f' must come back
                     // as 'F'.
-                    if (receiveBuffer[i] != (byte)char.ToUpperInvariant(sendString[i]))
+                    if (receiveBuffer[i] != char.ToUpperInvariant(sendString[i]))
                         throw new Exception("Character " + i + " is '" + receiveBuffer[i] + "'; expected '" + char.ToUpperInvariant(sendString[i]) + "'.");
                 }
             }
