@@ -627,9 +627,7 @@ namespace Pololu.FirmwareUpgrade
 
         public static void displayException(Exception exception)
         {
-            string str = convertExceptionToString(exception);
-
-            MessageBox.Show(str, "Firmware Upgrade", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(convertExceptionToString(exception), "Firmware Upgrade", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
         /// <summary>
